@@ -18,6 +18,7 @@ using SelveFen.Core.Cleaning;
 using SelveFen.Core.Licensing;
 using SelveFen.Core.Privacy;
 using SelveFen.Core.Quarantine;
+using SelveFen.Core.Ransom;
 using SelveFen.Core.Repair;
 using SelveFen.Core.Scan;
 using SelveFen.Core.Security;
@@ -115,6 +116,8 @@ namespace SelveFen.App
             DefenderStatusProvider = new WindowsDefenderStatusProvider();
 
             BuildGatedServices();
+            // One timer for the app's lifetime; each tick polls whichever guard is current.
+            _guardTimer = new System.Threading.Timer(_ => PollRansomwareGuard(), null, GuardPollInterval, GuardPollInterval);
         }
 
         public string VaultRoot { get; }
@@ -172,6 +175,11 @@ namespace SelveFen.App
         public UpdateCenterService UpdateCenter { get; private set; } = null!;
         public DriverUpdateService DriverUpdates { get; private set; } = null!;
         public VpnWizardService Vpn { get; private set; } = null!;
+        public RansomwareGuard RansomwareGuard { get; private set; } = null!;
+
+        private static readonly TimeSpan GuardPollInterval = TimeSpan.FromSeconds(10);
+        private readonly System.Threading.Timer _guardTimer;
+        private readonly object _guardPollLock = new();
 
         public event EventHandler? LicenseChanged;
 
@@ -227,6 +235,48 @@ namespace SelveFen.App
                 new WindowsDnsSettingsApplier(),
                 new WireGuardClientDetector(),
                 Gate);
+            RansomwareGuard = BuildRansomwareGuard();
+        }
+
+        /// <summary>
+        /// Watches the user's Documents, Downloads and Desktop folders that exist; canaries only
+        /// where the gate enables the full guard. Every alert lands in the alert log the dashboard
+        /// reads.
+        /// </summary>
+        private RansomwareGuard BuildRansomwareGuard()
+        {
+            var folders = new[]
+                {
+                    Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments),
+                    DownloadsFolder,
+                    DesktopFolder,
+                }
+                .Where(f => !string.IsNullOrEmpty(f) && Directory.Exists(f))
+                .Distinct(StringComparer.OrdinalIgnoreCase);
+            var guard = new RansomwareGuard(folders, gate: Gate);
+            if (Gate.IsEnabled(Feature.FullRansomwareGuard))
+            {
+                guard.PlantCanaries();
+            }
+            guard.CaptureBaseline();
+            guard.AlertRaised += (_, alert) => AlertStore.Append(
+                new AlertRecord(alert.Time, alert.Kind.ToString(), "Ransomware guard", alert.Message));
+            return guard;
+        }
+
+        private void PollRansomwareGuard()
+        {
+            lock (_guardPollLock)
+            {
+                try
+                {
+                    RansomwareGuard.PollOnce();
+                }
+                catch
+                {
+                    // A failed poll must not end the program; the next tick polls again.
+                }
+            }
         }
 
         /// <summary>
@@ -251,24 +301,24 @@ namespace SelveFen.App
         /// </summary>
         public static IReadOnlyList<CleanTarget> DefaultCleanTargets() => new List<CleanTarget>
         {
-            new(Path.GetTempPath(), CleanTargetKind.UserTemp),
-            new(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Temp"), CleanTargetKind.UserTemp),
+            new(Path.GetTempPath(), CleanTargetKind.Temp),
+            new(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Temp"), CleanTargetKind.Temp),
             new(
                 Path.Combine(
                     Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
                     "Microsoft", "Windows", "INetCache"),
-                CleanTargetKind.BrowserCache),
+                CleanTargetKind.Cache),
             new(
                 Path.Combine(
                     Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
                     "Microsoft", "Windows", "Explorer"),
-                CleanTargetKind.BrowserCache),
+                CleanTargetKind.Cache),
             new(
                 Path.Combine(
                     Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
                     "CrashDumps"),
-                CleanTargetKind.BrowserCache),
-            new(DownloadsFolder, CleanTargetKind.DownloadsLeftovers),
+                CleanTargetKind.Cache),
+            new(DownloadsFolder, CleanTargetKind.Installer),
         };
 
         /// <summary>

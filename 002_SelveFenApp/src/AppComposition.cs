@@ -4,6 +4,7 @@ using SelveFen.Core.Cleaning;
 using SelveFen.Core.Licensing;
 using SelveFen.Core.Privacy;
 using SelveFen.Core.Quarantine;
+using SelveFen.Core.Ransom;
 using SelveFen.Core.Repair;
 using SelveFen.Core.Scan;
 using SelveFen.Core.Security;
@@ -78,12 +79,13 @@ public sealed class AppComposition
         CookieRules = new CookieRuleEngine(IdentityKeep, new HashSet<string>(
             BuiltinBlocklist.Domains, StringComparer.OrdinalIgnoreCase));
 
-        LicenseService = new LicenseService("-----BEGIN PUBLIC KEY-----\nMFkwEwYHKoZIzj0CAQYIKoZIzj0DAQcDQgAEQZSLhKN50iAQnVy/ucp++7/8aLBn\naCQQO6V5IUl4pSbTciLnnE8ssmqquMQ4JI17rilts5Va7SkNNagT1N4bQQ==\n-----END PUBLIC KEY-----");
+        LicenseService = new LicenseService(LicenseKeyProvider.ProductionPublicKeyPem);
         LicenseState = LicenseService.Load(LicenseFilePath);
         AlertStore = new FileAlertStore(AlertLogPath);
         DefenderStatusProvider = new WindowsDefenderStatusProvider();
 
         BuildGatedServices();
+        _guardTimer = new System.Threading.Timer(_ => PollRansomwareGuard(), null, GuardPollInterval, GuardPollInterval);
     }
 
     public SelveFen.Core.Cleaning.DedupeRemover DedupeRemover { get; private set; } = null!;
@@ -92,6 +94,11 @@ public sealed class AppComposition
     public UpdateCenterService UpdateCenter { get; private set; } = null!;
     public DriverUpdateService DriverUpdates { get; private set; } = null!;
     public VpnWizardService Vpn { get; private set; } = null!;
+    public RansomwareGuard RansomwareGuard { get; private set; } = null!;
+
+    private static readonly TimeSpan GuardPollInterval = TimeSpan.FromSeconds(10);
+    private readonly System.Threading.Timer _guardTimer;
+    private readonly object _guardPollLock = new();
 
     /// <summary>
     /// Loads the saved activation and rebuilds the gate and every gated service
@@ -119,6 +126,44 @@ public sealed class AppComposition
         Vpn = new VpnWizardService(
             new WindowsFirewallRuleApplier(), new WindowsDnsSettingsApplier(),
             new WireGuardClientDetector(), Gate);
+        RansomwareGuard = BuildRansomwareGuard();
+    }
+
+    /// <summary>
+    /// Watches the user's Documents, Downloads and Desktop folders that exist; canaries only where
+    /// the gate enables the full guard. Every alert lands in the alert log the dashboard reads.
+    /// </summary>
+    private RansomwareGuard BuildRansomwareGuard()
+    {
+        var folders = new[]
+            {
+                Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments),
+                DownloadsFolder,
+                Environment.GetFolderPath(Environment.SpecialFolder.Desktop),
+            }
+            .Where(f => !string.IsNullOrEmpty(f) && Directory.Exists(f))
+            .Distinct(StringComparer.OrdinalIgnoreCase);
+        var guard = new RansomwareGuard(folders, gate: Gate);
+        if (Gate.IsEnabled(Feature.FullRansomwareGuard)) guard.PlantCanaries();
+        guard.CaptureBaseline();
+        guard.AlertRaised += (_, alert) => AlertStore.Append(
+            new AlertRecord(alert.Time, alert.Kind.ToString(), "Ransomware guard", alert.Message));
+        return guard;
+    }
+
+    private void PollRansomwareGuard()
+    {
+        lock (_guardPollLock)
+        {
+            try
+            {
+                RansomwareGuard.PollOnce();
+            }
+            catch
+            {
+                // A failed poll must not end the program; the next tick polls again.
+            }
+        }
     }
 
     private static SignatureSet LoadSignaturesOrDefault(string path)
@@ -143,12 +188,12 @@ public sealed class AppComposition
         var local = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
         return new List<CleanTarget>
         {
-            new(Path.GetTempPath(), CleanTargetKind.Contents),
-            new(Path.Combine(local, "Temp"), CleanTargetKind.Contents),
+            new(Path.GetTempPath(), CleanTargetKind.Temp),
+            new(Path.Combine(local, "Temp"), CleanTargetKind.Temp),
             new(Path.Combine(local, "Microsoft", "Windows", "INetCache"), CleanTargetKind.Cache),
             new(Path.Combine(local, "Microsoft", "Windows", "Explorer"), CleanTargetKind.Cache),
             new(Path.Combine(local, "CrashDumps"), CleanTargetKind.Cache),
-            new(DownloadsFolder, CleanTargetKind.RecycleBin),
+            new(DownloadsFolder, CleanTargetKind.Installer),
         };
     }
 

@@ -240,7 +240,6 @@ public sealed class MainForm : Form
         using FolderBrowserDialog dialog = new()
         {
             Description = "Add a folder to the duplicate search",
-            UseDescriptionForTitle = true,
         };
         if (dialog.ShowDialog(this) != DialogResult.OK)
         {
@@ -1135,7 +1134,6 @@ public sealed class MainForm : Form
         using FolderBrowserDialog dialog = new()
         {
             Description = "Choose a folder to scan",
-            UseDescriptionForTitle = true,
         };
         if (dialog.ShowDialog(this) != DialogResult.OK)
         {
@@ -1298,7 +1296,7 @@ public sealed class MainForm : Form
         // Check the license up front so the UI can explain the lock before anything runs.
         try
         {
-            this._composition!.Gate.Require(Feature.Quarantine);
+            this._composition!.Gate.Require(Feature.RestoreCenter);
         }
         catch (FeatureNotLicensedException)
         {
@@ -1352,9 +1350,9 @@ public sealed class MainForm : Form
         this._runDismRestoreButton.Text = "Repair component store (DISM)";
         this._runDismRestoreButton.Click += async (_, _) => await this.RunRepairToolAsync(RepairTool.DismRestoreHealth).ConfigureAwait(true);
         this._runSfcButton.Text = "System file check (SFC)";
-        this._runSfcButton.Click += async (_, _) => await this.RunRepairToolAsync(RepairTool.Sfc).ConfigureAwait(true);
+        this._runSfcButton.Click += async (_, _) => await this.RunRepairToolAsync(RepairTool.SfcScanNow).ConfigureAwait(true);
         this._runChkdskButton.Text = "Disk check (CHKDSK)";
-        this._runChkdskButton.Click += async (_, _) => await this.RunRepairToolAsync(RepairTool.Chkdsk).ConfigureAwait(true);
+        this._runChkdskButton.Click += async (_, _) => await this.RunRepairToolAsync(RepairTool.ChkdskScan).ConfigureAwait(true);
 
         TableLayoutPanel stack = MakeStack(
             (MakeNote("Repair runs Windows' own tools — DISM for the component store, SFC for protected system files, CHKDSK for the disk — " +
@@ -1447,8 +1445,8 @@ public sealed class MainForm : Form
         {
             RepairTool.DismCheckHealth => "DISM — component store check",
             RepairTool.DismRestoreHealth => "DISM — component store repair",
-            RepairTool.Sfc => "SFC — system file check",
-            RepairTool.Chkdsk => "CHKDSK — disk check",
+            RepairTool.SfcScanNow => "SFC — system file check",
+            RepairTool.ChkdskScan => "CHKDSK — disk check",
             _ => tool.ToString(),
         };
     }

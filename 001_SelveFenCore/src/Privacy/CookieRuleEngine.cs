@@ -21,11 +21,11 @@ public sealed record CookieContext(string Name, string Domain, bool IsThirdParty
 public sealed class CookieRuleEngine
 {
     private readonly IdentityKeep _keep;
-    private readonly IReadOnlySet<string> _trackerDomains;
+    private readonly ISet<string> _trackerDomains;
 
     /// <param name="keep">Identity Keep, consulted first so logins and key sessions are never blocked.</param>
     /// <param name="trackerDomains">Known tracker domains. May be null or empty.</param>
-    public CookieRuleEngine(IdentityKeep keep, IReadOnlySet<string>? trackerDomains = null)
+    public CookieRuleEngine(IdentityKeep keep, ISet<string>? trackerDomains = null)
     {
         _keep = keep ?? throw new ArgumentNullException(nameof(keep));
 

@@ -61,7 +61,7 @@ public sealed class RansomwareGuard
     /// set of distinct extensions seen. Snapshots are immutable; a fresh one is taken on every scan
     /// (see <see cref="Scan"/>).
     /// </summary>
-    private sealed record FolderSnapshot(IReadOnlyDictionary<string, string> Files, IReadOnlySet<string> Extensions)
+    private sealed record FolderSnapshot(IReadOnlyDictionary<string, string> Files, ISet<string> Extensions)
     {
         /// <summary>
         /// Counts files in the whole tree, because Scan recurses; the collapse check compares this

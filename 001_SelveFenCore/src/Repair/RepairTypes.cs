@@ -12,3 +12,9 @@ public interface IRepairRunner
 {
     Task<RepairToolResult> RunAsync(RepairTool tool, CancellationToken ct = default);
 }
+
+/// <summary>What one tool run produced: its combined output and its exit code.</summary>
+public sealed record RepairToolResult(RepairTool Tool, string Output, int ExitCode);
+
+/// <summary>One parsed repair step: the verdict, its plain-language meaning and the raw output.</summary>
+public sealed record RepairStepResult(RepairTool Tool, RepairStepStatus Status, string PlainLanguage, string? RawOutput);

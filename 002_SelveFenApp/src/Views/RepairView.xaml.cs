@@ -88,13 +88,13 @@ public partial class RepairView : UserControl
     /// The returned task is discarded; RunRepairToolAsync catches its own exceptions and re-enables
     /// the buttons itself.
     /// </summary>
-    private void RunDismCheckClicked(object sender, RoutedEventArgs e) => _ = RunRepairToolAsync(RepairTool.DismCheck);
+    private void RunDismCheckClicked(object sender, RoutedEventArgs e) => _ = RunRepairToolAsync(RepairTool.DismCheckHealth);
 
-    private void RunDismRestoreClicked(object sender, RoutedEventArgs e) => _ = RunRepairToolAsync(RepairTool.DismRestore);
+    private void RunDismRestoreClicked(object sender, RoutedEventArgs e) => _ = RunRepairToolAsync(RepairTool.DismRestoreHealth);
 
-    private void RunSfcClicked(object sender, RoutedEventArgs e) => _ = RunRepairToolAsync(RepairTool.Sfc);
+    private void RunSfcClicked(object sender, RoutedEventArgs e) => _ = RunRepairToolAsync(RepairTool.SfcScanNow);
 
-    private void RunChkdskClicked(object sender, RoutedEventArgs e) => _ = RunRepairToolAsync(RepairTool.Chkdsk);
+    private void RunChkdskClicked(object sender, RoutedEventArgs e) => _ = RunRepairToolAsync(RepairTool.ChkdskScan);
 
     private async Task RunRepairToolAsync(RepairTool tool)
     {
@@ -150,10 +150,10 @@ public partial class RepairView : UserControl
         // A tool value without its own arm falls back to its enum name.
         return tool switch
         {
-            RepairTool.DismCheck => "DISM — component store check",
-            RepairTool.DismRestore => "DISM — component store repair",
-            RepairTool.Sfc => "SFC — system file check",
-            RepairTool.Chkdsk => "CHKDSK — disk check",
+            RepairTool.DismCheckHealth => "DISM — component store check",
+            RepairTool.DismRestoreHealth => "DISM — component store repair",
+            RepairTool.SfcScanNow => "SFC — system file check",
+            RepairTool.ChkdskScan => "CHKDSK — disk check",
             _ => tool.ToString(),
         };
     }

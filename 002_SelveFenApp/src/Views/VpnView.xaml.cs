@@ -142,15 +142,15 @@ public partial class VpnView : UserControl
             // Blank boxes become null and filled boxes are trimmed. The address, DNS servers, MTU,
             // routes for all IPv4 and IPv6 traffic, and keepalive are fixed values.
             var profile = new VpnProfile(
-                PrivateKeyBase64: _vpnKeys.PrivateKeyBase64,
+                ClientPrivateKeyBase64: _vpnKeys.PrivateKeyBase64,
                 ServerPublicKeyBase64: NullIfBlank(VpnServerPublicKeyBox.Text),
                 PresharedKeyBase64: NullIfBlank(VpnPresharedKeyBox.Text),
-                EndpointText: NullIfBlank(VpnEndpointBox.Text),
-                AddressText: "10.13.13.2/32",
-                DnsText: "1.1.1.1, 9.9.9.9",
+                ServerEndpoint: NullIfBlank(VpnEndpointBox.Text),
+                ClientAddress: "10.13.13.2/32",
+                DnsServers: "1.1.1.1, 9.9.9.9",
                 Mtu: 1420,
-                AllowedIpsText: "0.0.0.0/0, ::/0",
-                KeepAliveSeconds: 25);
+                AllowedIps: "0.0.0.0/0, ::/0",
+                PersistentKeepaliveSeconds: 25);
 
             var config = _shell.Composition!.Vpn.BuildClientConfig(profile);
             // WriteAllText replaces any existing file at the chosen path.
