@@ -102,6 +102,18 @@ public sealed class CleaningTests : IDisposable
     }
 
     [Fact]
+    public void Dedupe_OverlappingRoots_CountEachFileOnce()
+    {
+        var original = Write("home/Downloads/p.jpg", 5000, fill: 4);
+        var copy = Write("home/Pictures/p.jpg", 5000, fill: 4);
+        var home = Path.Combine(_dir, "home");
+
+        var group = Assert.Single(DedupeFinder.FindDuplicates(new[] { Path.Combine(home, "Downloads"), home }));
+        var duplicate = Assert.Single(group.Duplicates);
+        Assert.Equal(new[] { original, copy }, new[] { group.Keep, duplicate }.Select(Path.GetFullPath).OrderBy(p => p, StringComparer.Ordinal));
+    }
+
+    [Fact]
     public void DedupeRemoval_BelowPro_IsRefusedAndMovesNothing()
     {
         var dup = Write("root/sub/k.bin", 4096, fill: 7);

@@ -38,6 +38,8 @@ public static class DedupeFinder
 
         // Group by size. Files of differing length can never be duplicates.
         var bySize = new Dictionary<long, List<string>>();
+        // A file reached through two overlapping roots (a folder and its parent) counts once.
+        var seen = new HashSet<string>(StringComparer.Ordinal);
         foreach (var root in roots)
         {
             // Null, empty or missing roots are skipped rather than raising an error.
@@ -48,6 +50,7 @@ public static class DedupeFinder
                 // excludes nothing.
                 if (excludePrefix != null &&
                     file.StartsWith(excludePrefix, StringComparison.OrdinalIgnoreCase)) continue;
+                if (!seen.Add(Path.GetFullPath(file))) continue;
                 var length = new FileInfo(file).Length;
                 // With the default, a 4095-byte file is dropped and a 4096-byte file is kept.
                 if (length < minBytes) continue;
