@@ -1,7 +1,7 @@
 /*
  * Tests the scan engine on a folder laid out like a new user's Downloads, signature files read from
  * disk (good and malformed), the explainer's general text, and scan, quarantine and restore chained
- * as the Protection tab chains them.
+ * as the Protection tab chains them, for one file and for two files of one name.
  */
 using System.Security.Cryptography;
 using System.Text;
@@ -176,5 +176,24 @@ public sealed class ScanTests : IDisposable
 
         Assert.Equal(original, File.ReadAllBytes(eicar));
         Assert.Empty(quarantine.ListQuarantined());
+    }
+
+    [Fact]
+    public void QuarantineSelected_TwoSameNamedFilesBackToBack_BothListAndBothRestore()
+    {
+        var files = new[] { Write("eicar.com", Eicar), Write(Path.Combine("old", "eicar.com"), Eicar) };
+        var engine = new ScanEngine(SignatureSet.CreateDefault(), new NameChecker());
+        var vault = new VaultService(new FileKeyProtector(), Path.Combine(_root, "Vault", ".masterkey"));
+        var quarantine = new QuarantineService(vault, Path.Combine(_root, "Vault", "Quarantine"));
+
+        foreach (var finding in engine.ScanPath(Downloads, true))
+            quarantine.QuarantineFile(finding.File, finding.Threat, finding.Reason);
+
+        var records = quarantine.ListQuarantined();
+        Assert.Equal(files.Select(Path.GetFullPath).OrderBy(p => p), records.Select(r => r.Original).OrderBy(p => p));
+        foreach (var record in records)
+            quarantine.Restore(record.Quarantined);
+        Assert.All(files, f => Assert.Equal(Eicar, File.ReadAllText(f)));
+        Assert.Empty(Directory.GetFiles(quarantine.QuarantineDirectory));
     }
 }

@@ -116,11 +116,12 @@ public sealed class QuarantineService
         var encrypted = _vault.Protect(bytes);
 
         // One ".quarantined" file per quarantine action, named after the original plus a timestamp
-        // to keep repeated quarantines of the same name from colliding.
+        // and a random hex suffix, so quarantines of the same name within one second do not collide.
         var stamp = DateTime.Now.ToString("yyyyMMddHHmmss", CultureInfo.InvariantCulture);
         // The stamp is local time with one-second resolution. For example, bad.exe becomes
-        // bad.exe-<14 digits>.quarantined.
-        var encryptedName = Path.GetFileName(path) + "-" + stamp + ".quarantined";
+        // bad.exe-<14 digits>-<8 hex digits>.quarantined.
+        var suffix = Convert.ToHexString(RandomNumberGenerator.GetBytes(4)).ToLowerInvariant();
+        var encryptedName = Path.GetFileName(path) + "-" + stamp + "-" + suffix + ".quarantined";
         var encryptedPath = Path.Combine(_quarantineDirectory, encryptedName);
         File.WriteAllBytes(encryptedPath, encrypted);
 
