@@ -1,6 +1,7 @@
 /*
- * Tests the cleaner (preview, clean and undo over a Temp and an Installer target) and duplicate
- * finding, removal and undo, including the Pro gate on removal.
+ * Tests the cleaner (preview, clean and undo over a Temp and an Installer target, and over two
+ * targets naming one folder) and duplicate finding, removal and undo, including the Pro gate on
+ * removal.
  */
 using SelveFen.Core.Cleaning;
 using SelveFen.Core.Licensing;
@@ -55,6 +56,28 @@ public sealed class CleaningTests : IDisposable
 
         cleaner.Undo(batch.BatchId);
         Assert.True(File.Exists(tempA) && File.Exists(tempNested) && File.Exists(oldSetup));
+    }
+
+    [Fact]
+    public void Cleaner_TwoTargetsNamingOneFolder_PlanMoveAndUndoEachFileOnce()
+    {
+        var files = new[] { Write("temp/one.tmp", 10), Write("temp/sub/two.tmp", 20) };
+        var temp = Path.Combine(_dir, "temp");
+        var cleaner = new Cleaner(IdentityKeep.CreateDefault(), Path.Combine(_dir, "holding"), new[]
+        {
+            new CleanTarget(temp + Path.DirectorySeparatorChar, CleanTargetKind.Temp),
+            new CleanTarget(temp, CleanTargetKind.Temp),
+        });
+
+        var plan = cleaner.Preview();
+        Assert.Equal(files, plan.Files.Select(f => Path.GetFullPath(f.Path)).OrderBy(p => p));
+
+        var batch = cleaner.Execute(plan);
+        Assert.Equal(2, batch.RemovedCount);
+        Assert.DoesNotContain(files, File.Exists);
+
+        cleaner.Undo(batch.BatchId);
+        Assert.All(files, f => Assert.True(File.Exists(f)));
     }
 
     [Fact]

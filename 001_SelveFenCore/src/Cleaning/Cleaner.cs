@@ -51,6 +51,8 @@ public sealed class Cleaner
     public CleanPlan Preview()
     {
         var files = new List<PlannedFile>();
+        // A file reached through two targets that name one folder is planned once.
+        var seen = new HashSet<string>(StringComparer.Ordinal);
         foreach (var target in _targets)
         {
             if (!Directory.Exists(target.Path)) continue;
@@ -73,6 +75,7 @@ public sealed class Cleaner
             foreach (var file in candidates)
             {
                 if (_keep.IsProtected(file)) continue;
+                if (!seen.Add(Path.GetFullPath(file))) continue;
                 files.Add(new PlannedFile(file, new FileInfo(file).Length));
             }
         }
