@@ -44,7 +44,8 @@ public static class DedupeFinder
         {
             // Null, empty or missing roots are skipped rather than raising an error.
             if (string.IsNullOrEmpty(root) || !Directory.Exists(root)) continue;
-            foreach (var file in Directory.EnumerateFiles(root, "*", SearchOption.AllDirectories))
+            // A subfolder that cannot be listed is skipped; hidden and system files still count.
+            foreach (var file in Directory.EnumerateFiles(root, "*", new EnumerationOptions { RecurseSubdirectories = true, AttributesToSkip = 0 }))
             {
                 // This is a plain case-insensitive string test on the full path; a null prefix
                 // excludes nothing.

@@ -367,8 +367,8 @@ public sealed class RansomwareGuard
 
     /// <summary>
     /// Enumerates a folder recursively into a snapshot of file name (relative path) to lowercase
-    /// extension, and collects the distinct extensions. A folder that does not exist, or whose tree
-    /// cannot be read, yields an empty snapshot.
+    /// extension, and collects the distinct extensions. A folder that does not exist, or that cannot
+    /// be read itself, yields an empty snapshot; a subfolder that cannot be listed is left out.
     /// </summary>
     private static FolderSnapshot Scan(string folder)
     {
@@ -382,9 +382,10 @@ public sealed class RansomwareGuard
 
             try
             {
-                // Materialize so an exception during enumeration (e.g. a permission problem on a
-                // subdirectory) does not surface half-way through the foreach body below.
-                paths = Directory.EnumerateFiles(folder, "*", SearchOption.AllDirectories).ToList();
+                // Materialize so an exception during enumeration does not surface half-way through
+                // the foreach body below. A subfolder that cannot be listed is skipped, so the rest
+                // of the tree is still watched; hidden and system files are counted.
+                paths = Directory.EnumerateFiles(folder, "*", new EnumerationOptions { RecurseSubdirectories = true, AttributesToSkip = 0 }).ToList();
             }
             catch (IOException)
             {
@@ -394,7 +395,7 @@ public sealed class RansomwareGuard
             catch (UnauthorizedAccessException)
             {
                 // Permission problems are handled the same way; the guard should not crash
-                // because of a single locked subfolder.
+                // because a folder cannot be read.
                 paths = Array.Empty<string>();
             }
 
