@@ -61,8 +61,8 @@ namespace SelveFen.App
     public sealed class AppComposition
     {
         /// <summary>
-        /// PEM public key given to LicenseService, which uses it for every Load, both here in the
-        /// constructor and in ReloadLicense.
+        /// An inline PEM public key. LicenseService verifies every Load, both here in the
+        /// constructor and in ReloadLicense, with LicenseKeyProvider.ProductionPublicKeyPem instead.
         /// </summary>
         private const string PublicKey =
             "-----BEGIN PUBLIC KEY-----\nMFkwEwYHKoZIzj0CAQYIKoZIzj0DAQcDQgAE0q1NJH4DWIhqlofpGQtQLsMolHH8\nfaRV/Elds1nlyIyiergB0ibTDwtnusPmRM4rOJjwjO4DK5h31n/fELjxIQ==\n-----END PUBLIC KEY-----";
@@ -106,7 +106,7 @@ namespace SelveFen.App
             // domain.
             CookieRules = new CookieRuleEngine(IdentityKeep, new HashSet<string>(BuiltinBlocklist.Domains, StringComparer.OrdinalIgnoreCase));
 
-            LicenseService = new LicenseService(PublicKey);
+            LicenseService = new LicenseService(LicenseKeyProvider.ProductionPublicKeyPem);
             // The license must be loaded before BuildGatedServices runs, because the gate is built
             // from LicenseState; the other way round, the services would be gated at the Free
             // default.
