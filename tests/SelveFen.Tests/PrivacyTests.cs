@@ -20,6 +20,7 @@ public sealed class PrivacyTests
     [InlineData("_ga", ".PX.Tracker.net:8080/path", false, CookieDecision.Block, "tracker domain tracker.net")]
     [InlineData("_ga", "ads.example.org", false, CookieDecision.Block, "tracker domain ads.example.org")]
     [InlineData("_ga", "nottracker.net", false, CookieDecision.Allow, "first-party")]
+    [InlineData("_ga", "dropbox.com", true, CookieDecision.Block, "third-party")]     // not Identity Keep's x.com
     [InlineData("_ga", "example.org", true, CookieDecision.Block, "third-party")]
     [InlineData("_ga", "", true, CookieDecision.Block, "third-party")]
     [InlineData("prefs", "shop.example", false, CookieDecision.Allow, "first-party")]

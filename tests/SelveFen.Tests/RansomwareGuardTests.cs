@@ -99,6 +99,18 @@ public sealed class RansomwareGuardTests : IDisposable
     }
 
     [Fact]
+    public void Canary_HeldOpenExclusively_IsReportedInsteadOfEndingThePoll()
+    {
+        var guard = new RansomwareGuard(new[] { _dir }, Small, new FeatureGate(LicenseTier.Pro));
+        guard.PlantCanaries();
+        guard.CaptureBaseline();
+        var canary = Assert.Single(Directory.GetFiles(_dir, "SelveFen-Canary-*.docx"));
+
+        using (File.Open(canary, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+            Assert.Contains("could not be read", Assert.Single(guard.PollOnce()).Message);
+    }
+
+    [Fact]
     public void Canary_MissingIsReported_AndFreeGateRefusesPlanting()
     {
         var guard = new RansomwareGuard(new[] { _dir }, Small);

@@ -92,6 +92,7 @@ public sealed class VpnTests
         Assert.StartsWith("#!/usr/bin/env bash\n", script);
         Assert.DoesNotContain('\r', script);
         Assert.Contains("ListenPort = 51820", script);
+        Assert.Contains("[Peer]\nPublicKey = $CLIENT_PUB\nPresharedKey = $PSK\nAllowedIPs = " + new VpnProfile("k").ClientAddress + "\n", script);
     }
 
     [Fact]

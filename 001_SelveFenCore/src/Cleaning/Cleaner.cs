@@ -69,14 +69,18 @@ public sealed class Cleaner
             }
             else
             {
-                candidates = Directory.EnumerateFiles(target.Path, "*", SearchOption.AllDirectories);
+                // A subfolder that cannot be listed is skipped; hidden and system files still count.
+                candidates = Directory.EnumerateFiles(target.Path, "*", new EnumerationOptions { RecurseSubdirectories = true, AttributesToSkip = 0 });
             }
 
             foreach (var file in candidates)
             {
                 if (_keep.IsProtected(file)) continue;
                 if (!seen.Add(Path.GetFullPath(file))) continue;
-                files.Add(new PlannedFile(file, new FileInfo(file).Length));
+                // A file deleted since it was listed is left out; Length reads the same snapshot.
+                var info = new FileInfo(file);
+                if (!info.Exists) continue;
+                files.Add(new PlannedFile(file, info.Length));
             }
         }
         return new CleanPlan(files);

@@ -52,7 +52,10 @@ public static class DedupeFinder
                 if (excludePrefix != null &&
                     file.StartsWith(excludePrefix, StringComparison.OrdinalIgnoreCase)) continue;
                 if (!seen.Add(Path.GetFullPath(file))) continue;
-                var length = new FileInfo(file).Length;
+                // A file deleted since it was listed is left out; Length reads the same snapshot.
+                var info = new FileInfo(file);
+                if (!info.Exists) continue;
+                var length = info.Length;
                 // With the default, a 4095-byte file is dropped and a 4096-byte file is kept.
                 if (length < minBytes) continue;
                 if (!bySize.TryGetValue(length, out var group))

@@ -61,10 +61,11 @@ public sealed class IdentityKeep
         });
 
     /// <summary>
-    /// Only the domain check looks at the whole input, as a case-insensitive substring; the other
-    /// three checks look only at the last path segment. For example, C:\Cookies\sessionid matches
-    /// the name list and __Secure-abc matches the prefix list. Null or empty input is never
-    /// protected.
+    /// Only the domain check looks at the whole input, case-insensitively, for the domain as a whole
+    /// host name or a parent of one (x.com matches .x.com and mail.x.com_0.localstorage, not
+    /// dropbox.com or x.company.org); the other three checks look only at the last path segment.
+    /// For example, C:\Cookies\sessionid matches the name list and __Secure-abc matches the prefix
+    /// list. Null or empty input is never protected.
     /// </summary>
     public bool IsProtected(string nameOrPath)
     {
@@ -73,7 +74,7 @@ public sealed class IdentityKeep
 
         foreach (var domain in Domains)
         {
-            if (nameOrPath.Contains(domain, StringComparison.OrdinalIgnoreCase))
+            if (ContainsHost(nameOrPath, domain))
                 return true;
         }
 
@@ -97,6 +98,23 @@ public sealed class IdentityKeep
 
         return false;
     }
+
+    /// True when domain stands in value with no host-name character before it but a dot, and
+    /// none after it, at any of its case-insensitive occurrences.
+    private static bool ContainsHost(string value, string domain)
+    {
+        for (var at = value.IndexOf(domain, StringComparison.OrdinalIgnoreCase); at >= 0;
+             at = value.IndexOf(domain, at + 1, StringComparison.OrdinalIgnoreCase))
+        {
+            var end = at + domain.Length;
+            if ((at == 0 || value[at - 1] == '.' || !IsHostChar(value[at - 1])) &&
+                (end == value.Length || !IsHostChar(value[end])))
+                return true;
+        }
+        return false;
+    }
+
+    private static bool IsHostChar(char c) => char.IsLetterOrDigit(c) || c == '-' || c == '.';
 
     /// Case-insensitive match with '*' (any run) and '?' (any single char).
     internal static bool WildcardMatch(string value, string pattern)

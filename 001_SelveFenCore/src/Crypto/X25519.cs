@@ -34,12 +34,12 @@ public static class X25519
 		return o;
 	}
 
+	/// <summary>RFC 7748 cswap: a mask of the swap bit, with no branch on the secret scalar.</summary>
 	static void Cswap(ref PolyNumerics a, ref PolyNumerics b, int sw)
 	{
-		if (sw == 1)
-		{
-			PolyNumerics t = a; a = b; b = t;
-		}
+		PolyNumerics dummy = (a ^ b) & -sw;
+		a ^= dummy;
+		b ^= dummy;
 	}
 
 	/// <summary>Scalar multiplication: clamps the scalar, decodes u, runs the ladder.</summary>
@@ -50,7 +50,8 @@ public static class X25519
 		k[31] &= 127;
 		k[31] |= 64;
 		PolyNumerics kInt = LeB(k);
-		PolyNumerics xi = LeB(u) % P;
+		// RFC 7748 §5: the top bit of the u-coordinate is masked before use.
+		PolyNumerics xi = (LeB(u) & ((PolyNumerics.One << 255) - 1)) % P;
 
 		PolyNumerics x1 = xi, x2 = 1, z2 = 0, x3 = xi, z3 = 1;
 		int swap = 0;

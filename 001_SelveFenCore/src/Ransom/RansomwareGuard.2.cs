@@ -261,14 +261,26 @@ public sealed class RansomwareGuard
                 string? reason = null;
 
                 // Existence is checked before hashing because HashFile opens the file. A present
-                // file is compared by its full lowercase hex hash, ordinally.
-                if (!File.Exists(canary.Path))
+                // file is compared by its full lowercase hex hash, ordinally; one that is held open
+                // exclusively, or vanishes before it is read, is reported and the poll goes on.
+                try
                 {
-                    reason = "is missing";
+                    if (!File.Exists(canary.Path))
+                    {
+                        reason = "is missing";
+                    }
+                    else if (!string.Equals(HashFile(canary.Path), canary.Sha256, StringComparison.Ordinal))
+                    {
+                        reason = "has changed content";
+                    }
                 }
-                else if (!string.Equals(HashFile(canary.Path), canary.Sha256, StringComparison.Ordinal))
+                catch (IOException)
                 {
-                    reason = "has changed content";
+                    reason = "could not be read";
+                }
+                catch (UnauthorizedAccessException)
+                {
+                    reason = "could not be read";
                 }
 
                 if (reason is not null)
@@ -419,7 +431,7 @@ public sealed class RansomwareGuard
     private static string HashFile(string path)
     {
         // Any exception from opening the file, such as for a locked file, propagates to the
-        // caller; none of this class's callers catch it.
+        // caller; PollOnce reports it as a tampered canary, the other callers do not catch it.
         using var stream = File.OpenRead(path);
         return Convert.ToHexString(SHA256.HashData(stream)).ToLowerInvariant();
     }

@@ -53,7 +53,7 @@ public sealed class VpnWizardService
     public IReadOnlyList<string> Steps => new[]
     {
         "1. Get a server. Rent a small VPS (about $5/mo from any host) running Debian or Ubuntu. There is no SelveFen server — the VPN server is yours, which is why nobody, including us, can log your traffic.",
-        "2. Save the server setup script below and run it on that VPS as root. It installs WireGuard, creates the server's keys, starts the tunnel service, and prints the server's public key and a preshared key.",
+        "2. Generate your keys below, then save the server setup script and run it on that VPS as root with your public key after it (bash deploy-wireguard-server.sh YOUR_PUBLIC_KEY). It installs WireGuard, creates the server's keys, adds this PC as its peer, starts the tunnel service, and prints the server's public key and a preshared key.",
         "3. Paste the server's public key and its address (IP:port) into the wizard. SelveFen generates YOUR keypair on this PC — your private key never leaves this machine — and writes a WireGuard config file.",
         "4. Import that config file into the official WireGuard app (free from wireguard.com) and switch the tunnel on there. The official app runs the tunnel; SelveFen only wrote its config.",
         "5. Optional safety: turn on the kill switch (Windows Firewall blocks all outbound traffic except WireGuard itself, so if the tunnel drops nothing leaks) and pin DNS to 1.1.1.1 / 9.9.9.9. Both need administrator rights."
