@@ -24,6 +24,9 @@ public sealed class MainForm : Form
 {
     private CleanPlan? _currentPlan;
     private string? _lastBatchId;
+    // While an undo or a duplicate removal runs, the other stays disabled: its batch id would be lost.
+    private bool _undoRunning;
+    private bool _removalRunning;
     private readonly AppComposition? _composition;
     private readonly string? _compositionError;
     private VpnKeyMaterial? _vpnKeys;
@@ -199,7 +202,8 @@ public sealed class MainForm : Form
         }
         finally
         {
-            SetControlsEnabled(true, this._cleanNowButton, this._previewCleanButton, this._undoCleanButton);
+            SetControlsEnabled(true, this._cleanNowButton, this._previewCleanButton);
+            this._undoCleanButton.Enabled = !this._removalRunning;
         }
     }
 
@@ -218,6 +222,7 @@ public sealed class MainForm : Form
 
         string batchId = this._lastBatchId;
         SetControlsEnabled(false, this._undoCleanButton, this._cleanNowButton, this._removeDuplicatesButton);
+        this._undoRunning = true;
         try
         {
             await Task.Run(() => this._composition!.Cleaner.Undo(batchId)).ConfigureAwait(true);
@@ -231,6 +236,7 @@ public sealed class MainForm : Form
         }
         finally
         {
+            this._undoRunning = false;
             SetControlsEnabled(true, this._undoCleanButton, this._cleanNowButton, this._removeDuplicatesButton);
         }
     }
@@ -298,7 +304,8 @@ public sealed class MainForm : Form
         }
         finally
         {
-            SetControlsEnabled(true, this._findDuplicatesButton, this._removeDuplicatesButton);
+            SetControlsEnabled(true, this._findDuplicatesButton);
+            this._removeDuplicatesButton.Enabled = !this._undoRunning;
         }
     }
 
@@ -328,6 +335,7 @@ public sealed class MainForm : Form
 
         IReadOnlyList<DuplicateGroup> groups = this._currentGroups;
         SetControlsEnabled(false, this._removeDuplicatesButton, this._findDuplicatesButton, this._undoCleanButton);
+        this._removalRunning = true;
         try
         {
             CleanBatch batch = await Task.Run(() => this._composition!.DedupeRemover.RemoveDuplicates(groups))
@@ -349,6 +357,7 @@ public sealed class MainForm : Form
         }
         finally
         {
+            this._removalRunning = false;
             SetControlsEnabled(true, this._removeDuplicatesButton, this._findDuplicatesButton, this._undoCleanButton);
         }
     }

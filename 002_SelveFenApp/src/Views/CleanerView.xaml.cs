@@ -44,6 +44,11 @@ public partial class CleanerView : UserControl
     /// Starts as an empty array rather than null so the Count check in removal needs no null test.
     /// </summary>
     private IReadOnlyList<DuplicateGroup> _currentGroups = Array.Empty<DuplicateGroup>();
+    /// <summary>
+    /// Set while an undo or a duplicate removal runs, so the other stays disabled until it ends.
+    /// </summary>
+    private bool _undoRunning;
+    private bool _removalRunning;
 
     public CleanerView(IAppShell shell)
     {
@@ -197,6 +202,7 @@ public partial class CleanerView : UserControl
         // Removal is also blocked during undo because a successful removal would overwrite
         // _lastBatchId.
         RemoveDuplicatesButton.IsEnabled = false;
+        _undoRunning = true;
         try
         {
             await Task.Run(() => _shell.Composition!.Cleaner.Undo(batchId));
@@ -212,6 +218,7 @@ public partial class CleanerView : UserControl
         }
         finally
         {
+            _undoRunning = false;
             SetCleanButtons(true);
             RemoveDuplicatesButton.IsEnabled = true;
         }
@@ -221,7 +228,7 @@ public partial class CleanerView : UserControl
     {
         CleanNowButton.IsEnabled = enabled;
         PreviewCleanButton.IsEnabled = enabled;
-        UndoCleanButton.IsEnabled = enabled;
+        UndoCleanButton.IsEnabled = enabled && !_removalRunning;
     }
 
     private void AddDedupeRootClicked(object sender, RoutedEventArgs e)
@@ -291,7 +298,7 @@ public partial class CleanerView : UserControl
         finally
         {
             FindDuplicatesButton.IsEnabled = true;
-            RemoveDuplicatesButton.IsEnabled = true;
+            RemoveDuplicatesButton.IsEnabled = !_undoRunning;
         }
     }
 
@@ -327,6 +334,7 @@ public partial class CleanerView : UserControl
         FindDuplicatesButton.IsEnabled = false;
         // Undo is blocked while this batch is pending, because its id would replace _lastBatchId.
         UndoCleanButton.IsEnabled = false;
+        _removalRunning = true;
         try
         {
             var batch = await Task.Run(() => _shell.Composition!.DedupeRemover.RemoveDuplicates(groups));
@@ -351,6 +359,7 @@ public partial class CleanerView : UserControl
         }
         finally
         {
+            _removalRunning = false;
             RemoveDuplicatesButton.IsEnabled = true;
             FindDuplicatesButton.IsEnabled = true;
             UndoCleanButton.IsEnabled = true;
