@@ -5,7 +5,7 @@
 # Build first: dotnet build SelveFen.slnx
 set -eu
 here=$(cd "$(dirname "$0")" && pwd)
-exe="$(dirname "$here")/002_SelveFenApp/WinForms/bin/Debug/net48/SelveFen.App.WinForms.exe"
+exe="$(dirname "$here")/SelveFen.App/WinForms/bin/Debug/net48/SelveFen.App.WinForms.exe"
 
 export SELVEFEN_STUBS_STATE="${SELVEFEN_STUBS_STATE:-$HOME/.selvefen-stubs}"
 export SystemRoot="$SELVEFEN_STUBS_STATE/Windows"
