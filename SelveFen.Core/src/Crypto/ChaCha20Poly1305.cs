@@ -1,7 +1,6 @@
 using System.Buffers.Binary;
 using System.Numerics;
 using System.Security.Cryptography;
-using PolyNumerics = System.Numerics.BigInteger;
 
 namespace SelveFen.Core.Crypto;
 
@@ -125,14 +124,14 @@ public static class ChaCha20Poly1305
 	// Poly1305's mod-(2^130-5) arithmetic needs 130+ bits, which no .NET fixed-width
 	// integer reaches; System.Numerics inside, plain bytes outside.
 
-	static PolyNumerics LeB(byte[] b, int o, int len)
+	static BigInteger FromLittleEndian(byte[] b, int o, int len)
 	{
 		byte[] tmp = new byte[len + 1];
 		Buffer.BlockCopy(b, o, tmp, 0, len); // last byte stays 0 (non-negative)
-		return new PolyNumerics(tmp);
+		return new BigInteger(tmp);
 	}
 
-	static byte[] BLe(PolyNumerics v, int len)
+	static byte[] ToLittleEndian(BigInteger v, int len)
 	{
 		byte[] bi = v.ToByteArray();
 		var o = new byte[len];
@@ -142,9 +141,9 @@ public static class ChaCha20Poly1305
 
 	static byte[] Tag(byte[] polyKey, byte[] aad, byte[] ct)
 	{
-		PolyNumerics p = (PolyNumerics.One << 130) - 5;
-		PolyNumerics r = LeB(polyKey, 0, 16);
-		byte[] rb = BLe(r, 16);
+		BigInteger p = (BigInteger.One << 130) - 5;
+		BigInteger r = FromLittleEndian(polyKey, 0, 16);
+		byte[] rb = ToLittleEndian(r, 16);
 		rb[3] &= 15;
 		rb[7] &= 15;
 		rb[11] &= 15;
@@ -152,30 +151,30 @@ public static class ChaCha20Poly1305
 		rb[4] &= 252;
 		rb[8] &= 252;
 		rb[12] &= 252;
-		r = LeB(rb, 0, 16);
-		PolyNumerics s = LeB(polyKey, 16, 16);
+		r = FromLittleEndian(rb, 0, 16);
+		BigInteger s = FromLittleEndian(polyKey, 16, 16);
 
-		int paPad = (16 - aad.Length % 16) % 16;
+		int aadPad = (16 - aad.Length % 16) % 16;
 		int ctPad = (16 - ct.Length % 16) % 16;
-		int total = aad.Length + paPad + ct.Length + ctPad + 16;
+		int total = aad.Length + aadPad + ct.Length + ctPad + 16;
 		byte[] buf = new byte[total];
 		int o = 0;
 		Buffer.BlockCopy(aad, 0, buf, o, aad.Length);
-		o += aad.Length + paPad;
+		o += aad.Length + aadPad;
 		Buffer.BlockCopy(ct, 0, buf, o, ct.Length);
 		o += ct.Length + ctPad;
 		ulong aadLen = (ulong)aad.Length, ctLen = (ulong)ct.Length;
 		for (int i = 0; i < 8; i++) buf[o + i] = (byte)(aadLen >> (8 * i));
 		for (int i = 0; i < 8; i++) buf[o + 8 + i] = (byte)(ctLen >> (8 * i));
 
-		PolyNumerics acc = 0;
-		PolyNumerics hibit = PolyNumerics.One << 128;
+		BigInteger acc = 0;
+		BigInteger hibit = BigInteger.One << 128;
 		for (int off = 0; off < total; off += 16)
 		{
-			PolyNumerics n = LeB(buf, off, 16) + hibit;
+			BigInteger n = FromLittleEndian(buf, off, 16) + hibit;
 			acc = (acc + n) * r % p;
 		}
-		PolyNumerics tagInt = (acc + s) & ((PolyNumerics.One << 128) - 1);
-		return BLe(tagInt, 16);
+		BigInteger tagInt = (acc + s) & ((BigInteger.One << 128) - 1);
+		return ToLittleEndian(tagInt, 16);
 	}
 }

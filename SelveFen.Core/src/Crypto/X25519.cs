@@ -1,5 +1,5 @@
+using System.Numerics;
 using System.Security.Cryptography;
-using PolyNumerics = System.Numerics.BigInteger;
 
 namespace SelveFen.Core.Crypto;
 
@@ -14,19 +14,19 @@ namespace SelveFen.Core.Crypto;
 public static class X25519
 {
 	// p = 2^255 − 19
-	static readonly PolyNumerics P = (PolyNumerics.One << 255) - 19;
-	static readonly PolyNumerics a24 = 121665;
+	static readonly BigInteger P = (BigInteger.One << 255) - 19;
+	static readonly BigInteger a24 = 121665;
 
 	/// <summary>Little-endian 32-byte decode (unsigned: pad with a zero byte).</summary>
-	static PolyNumerics LeB(byte[] b)
+	static BigInteger FromLittleEndian(byte[] b)
 	{
 		byte[] tmp = new byte[33];
 		for (int i = 0; i < 32; i++) tmp[i] = b[i];
-		return new PolyNumerics(tmp);
+		return new BigInteger(tmp);
 	}
 
 	/// <summary>Little-endian 32-byte encode of a residue in [0, 2^255).</summary>
-	static byte[] BLe(PolyNumerics v)
+	static byte[] ToLittleEndian(BigInteger v)
 	{
 		byte[] bi = v.ToByteArray();
 		var o = new byte[32];
@@ -35,9 +35,9 @@ public static class X25519
 	}
 
 	/// <summary>RFC 7748 cswap: a mask of the swap bit, with no branch on the secret scalar.</summary>
-	static void Cswap(ref PolyNumerics a, ref PolyNumerics b, int sw)
+	static void Cswap(ref BigInteger a, ref BigInteger b, int sw)
 	{
-		PolyNumerics dummy = (a ^ b) & -sw;
+		BigInteger dummy = (a ^ b) & -sw;
 		a ^= dummy;
 		b ^= dummy;
 	}
@@ -49,11 +49,11 @@ public static class X25519
 		k[0] &= 248;
 		k[31] &= 127;
 		k[31] |= 64;
-		PolyNumerics kInt = LeB(k);
+		BigInteger kInt = FromLittleEndian(k);
 		// RFC 7748 §5: the top bit of the u-coordinate is masked before use.
-		PolyNumerics xi = (LeB(u) & ((PolyNumerics.One << 255) - 1)) % P;
+		BigInteger xi = (FromLittleEndian(u) & ((BigInteger.One << 255) - 1)) % P;
 
-		PolyNumerics x1 = xi, x2 = 1, z2 = 0, x3 = xi, z3 = 1;
+		BigInteger x2 = 1, z2 = 0, x3 = xi, z3 = 1;
 		int swap = 0;
 		for (int t = 254; t >= 0; t--)
 		{
@@ -63,29 +63,29 @@ public static class X25519
 			Cswap(ref z2, ref z3, swap);
 			swap = kt;
 
-			PolyNumerics A = (x2 + z2) % P;
-			PolyNumerics AA = A * A % P;
-			PolyNumerics B = (x2 - z2 + P) % P;
-			PolyNumerics BB = B * B % P;
-			PolyNumerics E = (AA - BB + P) % P;
-			PolyNumerics C = (x3 + z3) % P;
-			PolyNumerics D = (x3 - z3 + P) % P;
-			PolyNumerics da = D * A % P;
-			PolyNumerics cb = C * B % P;
-			PolyNumerics x3n = (da + cb) % P;
-			PolyNumerics z3n = (da - cb + P) % P;
+			BigInteger A = (x2 + z2) % P;
+			BigInteger AA = A * A % P;
+			BigInteger B = (x2 - z2 + P) % P;
+			BigInteger BB = B * B % P;
+			BigInteger E = (AA - BB + P) % P;
+			BigInteger C = (x3 + z3) % P;
+			BigInteger D = (x3 - z3 + P) % P;
+			BigInteger da = D * A % P;
+			BigInteger cb = C * B % P;
+			BigInteger x3n = (da + cb) % P;
+			BigInteger z3n = (da - cb + P) % P;
 			x3 = x3n * x3n % P;
 			z3 = xi * z3n % P * z3n % P;
 			x2 = AA * BB % P;
-			PolyNumerics z2n = (AA + a24 * E % P) % P;
+			BigInteger z2n = (AA + a24 * E % P) % P;
 			z2 = E * z2n % P;
 		}
 		Cswap(ref x2, ref x3, swap);
 		Cswap(ref z2, ref z3, swap);
 
 		// x2 / z2 = x2 * z2^(p-2) (Fermat inversion)
-		PolyNumerics inv = PolyNumerics.ModPow(z2, P - 2, P);
-		return BLe(x2 * inv % P);
+		BigInteger inv = BigInteger.ModPow(z2, P - 2, P);
+		return ToLittleEndian(x2 * inv % P);
 	}
 
 	/// <summary>
@@ -95,7 +95,7 @@ public static class X25519
 	public static void KeyPair(out byte[] priv, out byte[] pub)
 	{
 		priv = new byte[32];
-		System.Security.Cryptography.RandomNumberGenerator.Create().GetBytes(priv);
+		RandomNumberGenerator.Create().GetBytes(priv);
 		var bp = new byte[32];
 		bp[0] = 9;
 		pub = ScalarMult(priv, bp);

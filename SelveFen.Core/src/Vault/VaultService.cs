@@ -189,11 +189,11 @@ public sealed class VaultService
             case 3:
             {
                 // AES-CBC with HMAC-SHA256: [1 version][16 iv][32 mac][ciphertext]
-                var salt = blob.AsSpan(1, 16).ToArray();
+                var iv = blob.AsSpan(1, 16).ToArray();
                 var mac = blob.AsSpan(17, MasterKeyLength).ToArray();
                 var ciphertext = blob.Length > 49 ? blob.AsSpan(49).ToArray() : Array.Empty<byte>();
                 using var hmac = new HMACSHA256(key);
-                var expected = hmac.ComputeHash(Concat(salt, ciphertext));
+                var expected = hmac.ComputeHash(Concat(iv, ciphertext));
                 // The comparison takes the same time wherever the bytes differ, and decryption is
                 // reached only if all 32 bytes match.
                 if (!CryptographicOperations.FixedTimeEquals(expected, mac))
@@ -205,7 +205,7 @@ public sealed class VaultService
                 aes.BlockSize = 128;
                 aes.Mode = CipherMode.CBC;
                 aes.Padding = PaddingMode.PKCS7;
-                using var dec = aes.CreateDecryptor(key, salt);
+                using var dec = aes.CreateDecryptor(key, iv);
                 return dec.TransformFinalBlock(ciphertext, 0, ciphertext.Length);
             }
             default:
