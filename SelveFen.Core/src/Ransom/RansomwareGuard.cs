@@ -90,7 +90,7 @@ public sealed class RansomwareGuard
     private readonly Dictionary<string, FolderSnapshot> _baseline = new(StringComparer.Ordinal);
 
     // One canary per folder: full path to its SHA-256, taken at planting time (or re-taken by
-    // CaptureBaseline). CanaryAlerted holds canary paths that already produced a CanaryTampered alert,
+    // CaptureBaseline). _canaryAlerted holds canary paths that already produced a CanaryTampered alert,
     // so a still-altered canary does not spam one alert on every poll — it only alerts once per change.
     private readonly Dictionary<string, (string Path, string Sha256)> _canaries = new(StringComparer.Ordinal);
     private readonly HashSet<string> _canaryAlerted = new(StringComparer.Ordinal);
@@ -327,11 +327,11 @@ public sealed class RansomwareGuard
         // Only bare file names are compared, not relative paths, so files with the same name in
         // different subfolders merge into one entry here.
         var previousStems = new HashSet<string>(StringComparer.Ordinal);
-        var previousPaths = new HashSet<string>(StringComparer.Ordinal);
+        var previousNames = new HashSet<string>(StringComparer.Ordinal);
         foreach (var path in previous.Files.Keys)
         {
             var name = Path.GetFileName(path);
-            previousPaths.Add(name);
+            previousNames.Add(name);
             previousStems.Add(GetStem(name));
         }
 
@@ -347,7 +347,7 @@ public sealed class RansomwareGuard
 
             // Renamed: same base name as something that existed before, but a file name that did
             // not exist before.
-            if (previousStems.Contains(stem) && !previousPaths.Contains(name))
+            if (previousStems.Contains(stem) && !previousNames.Contains(name))
             {
                 count++;
                 continue;

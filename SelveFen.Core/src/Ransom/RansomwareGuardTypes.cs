@@ -19,7 +19,7 @@ public sealed record RansomwareAlert(
 public sealed class RansomwareGuardOptions
 {
     /// <summary>
-    /// A folder drop below this percentage of its previous known count, in a
+    /// A folder drop of more than this percentage of its previous known count, in a
     /// single poll tick, is considered a wholesale-encrypt signal. 50% catches
     /// the obvious cases (full encrypt or full delete) while tolerating ordinary
     /// churn.
@@ -34,7 +34,7 @@ public sealed class RansomwareGuardOptions
     public int MinFilesForCollapse { get; set; } = 100;
 
     /// <summary>
-    /// New distinct extension count that, within a single poll tick, would trip
+    /// Count of files renamed or new with an unseen extension that, within a single poll tick, would trip
     /// the ExtensionSurge signal. The default of 20 is well above any plausible
     /// single-cycle delta for a user creating a few .docx/.xlsx/.pptx files; an
     /// encryptor that (e.g.) appends `.encrypted` to every file PLUS a `.safe`
