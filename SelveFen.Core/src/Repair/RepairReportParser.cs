@@ -64,7 +64,7 @@ public static class RepairReportParser
             RepairTool.DismCheckHealth => ParseDismCheckHealth(normalized, denulled, exitCode),
             RepairTool.DismRestoreHealth => ParseDismRestoreHealth(normalized, denulled, exitCode),
             RepairTool.ChkdskScan => ParseChkdsk(normalized),
-            _ => (RepairStepStatus.Unknown, (string?)null),
+            _ => (RepairStepStatus.Unknown, null),
         };
 
         // Keeps a tool-specific message set by a parser; otherwise the message is built from tool
