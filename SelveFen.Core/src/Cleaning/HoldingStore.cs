@@ -9,7 +9,7 @@ using System.Text.Json.Serialization;
 
 namespace SelveFen.Core.Cleaning;
 
-/// Holding: moves cleaned files to quarantine w/ audit; reversible via Undo.
+/// Holding: moves cleaned files into the holding folder with an audit; reversible via Undo.
 internal sealed class HoldingStore
 {
     private static readonly JsonSerializerOptions JsonOptions = new() { WriteIndented = true };
@@ -21,7 +21,7 @@ internal sealed class HoldingStore
             throw new ArgumentException("Holding root is required.", nameof(holdingRoot));
         // The root is resolved once here, so every later path is built from an absolute root and
         // does not depend on later changes to the current directory.
-        _holdingRoot = System.IO.Path.GetFullPath(holdingRoot);
+        _holdingRoot = Path.GetFullPath(holdingRoot);
     }
 
     public static string ComputeSha256(string path)
@@ -52,10 +52,10 @@ internal sealed class HoldingStore
             // Paths that no longer exist are dropped without error, so a batch can hold fewer
             // entries than were passed in.
             if (!File.Exists(file)) continue;
-            var full = System.IO.Path.GetFullPath(file);
+            var full = Path.GetFullPath(file);
             // The running entry index prefixes each name so that same-named files from different
             // folders do not collide: C:\a\x.tmp and C:\b\x.tmp become 0-x.tmp and 1-x.tmp.
-            var heldPath = System.IO.Path.Combine(batchDir, $"{entries.Count}-{System.IO.Path.GetFileName(full)}");
+            var heldPath = Path.Combine(batchDir, $"{entries.Count}-{Path.GetFileName(full)}");
             entries.Add(new HeldEntry
             {
                 OriginalPath = full,

@@ -70,7 +70,7 @@ public sealed class IdentityKeep
     public bool IsProtected(string nameOrPath)
     {
         if (string.IsNullOrEmpty(nameOrPath)) return false;
-        var fileName = System.IO.Path.GetFileName(nameOrPath);
+        var fileName = Path.GetFileName(nameOrPath);
 
         foreach (var domain in Domains)
         {
