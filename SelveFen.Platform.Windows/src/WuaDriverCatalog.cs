@@ -35,11 +35,11 @@ public sealed class WuaDriverCatalog : IDriverCatalog
         int count = updates.Count;
         for (int i = 0; i < count; i++)
         {
-            dynamic u = updates[i];
-            string id = (string)u.Identity.UpdateID ?? string.Empty;
-            string model = (string)u.DriverModel ?? string.Empty;
-            string hardwareId = (string)u.DriverHardwareID ?? string.Empty;
-            DateTime date = (DateTime)u.DriverVerDate;
+            dynamic update = updates[i];
+            string id = (string)update.Identity.UpdateID ?? string.Empty;
+            string model = (string)update.DriverModel ?? string.Empty;
+            string hardwareId = (string)update.DriverHardwareID ?? string.Empty;
+            DateTime date = (DateTime)update.DriverVerDate;
             candidates.Add(new DriverUpdateCandidate(
                 id,
                 model,

@@ -30,11 +30,10 @@ public sealed class WuaDriverInstaller : IDriverInstaller
         {
             var type = Type.GetTypeFromProgID("Microsoft.Update.Session");
             if (type is null) return false;
-            var session = Activator.CreateInstance(type);
+            dynamic? session = Activator.CreateInstance(type);
             if (session is null) return false;
-            dynamic s = session;
 
-            dynamic searcher = s.CreateUpdateSearcher();
+            dynamic searcher = session.CreateUpdateSearcher();
             dynamic results = searcher.Search("IsInstalled=0 and Type='Driver'");
             dynamic updates = results.Updates;
             int count = updates.Count;
@@ -42,29 +41,29 @@ public sealed class WuaDriverInstaller : IDriverInstaller
             dynamic? match = null;
             for (int i = 0; i < count; i++)
             {
-                dynamic u = updates[i];
+                dynamic update = updates[i];
                 string id;
-                try { id = (string)(u.Identity.UpdateID) ?? string.Empty; }
+                try { id = (string)update.Identity.UpdateID ?? string.Empty; }
                 catch { continue; }
                 if (string.Equals(id, candidate.UpdateId, StringComparison.OrdinalIgnoreCase))
                 {
-                    match = u;
+                    match = update;
                     break;
                 }
             }
             if (match is null) return false;
 
             // Accept the EULA if it wasn't already accepted (driver updates commonly require it).
-            dynamic payload = s.CreateUpdateCollection();
+            dynamic payload = session.CreateUpdateCollection();
             payload.Add(match);
             try { if (!(bool)match.EulaAccepted) match.AcceptEula(); } catch { return false; }
 
-            dynamic downloader = s.CreateUpdateDownloader();
+            dynamic downloader = session.CreateUpdateDownloader();
             downloader.Updates = payload;
             dynamic downloadResult = downloader.Download();
             if ((int)downloadResult.ResultCode != OperationResultSucceeded) return false;
 
-            dynamic installer = s.CreateUpdateInstaller();
+            dynamic installer = session.CreateUpdateInstaller();
             installer.Updates = payload;
             dynamic installResult = installer.Install();
             return (int)installResult.ResultCode == OperationResultSucceeded;
