@@ -75,7 +75,7 @@ namespace SelveFen.App
             QuarantineDirectory = Path.Combine(VaultRoot, "Quarantine");
             HoldingRoot = Path.Combine(VaultRoot, "Holding");
             LicenseFilePath = Path.Combine(VaultRoot, "license.json");
-            AlertLogPath = Path.Combine(VaultRoot, "Logs", "alerts.jsonl");
+            AlertLogPath = Path.Combine(VaultRoot, "Logs", AlertChannels.DefaultLogFileName);
             SignaturesPath = Path.Combine(VaultRoot, "signatures.json");
 
             // Only these three folders are created here; the services built below are given paths
@@ -329,7 +329,7 @@ namespace SelveFen.App
         {
             var roots = new List<string>();
             AddIfExists(DownloadsFolder, roots);
-            AddIfExists(Environment.GetFolderPath(Environment.SpecialFolder.Desktop), roots);
+            AddIfExists(DesktopFolder, roots);
             AddIfExists(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), roots);
             AddIfExists(Environment.GetFolderPath(Environment.SpecialFolder.MyPictures), roots);
             return roots;

@@ -58,7 +58,7 @@ public sealed class AppComposition
         QuarantineDirectory = Path.Combine(VaultRoot, "Quarantine");
         HoldingRoot = Path.Combine(VaultRoot, "Holding");
         LicenseFilePath = Path.Combine(VaultRoot, "license.json");
-        AlertLogPath = Path.Combine(VaultRoot, "Logs", "alerts.jsonl");
+        AlertLogPath = Path.Combine(VaultRoot, "Logs", AlertChannels.DefaultLogFileName);
         SignaturesPath = Path.Combine(VaultRoot, "signatures.json");
         Directory.CreateDirectory(VaultRoot);
         Directory.CreateDirectory(QuarantineDirectory);
@@ -88,7 +88,7 @@ public sealed class AppComposition
         _guardTimer = new System.Threading.Timer(_ => PollRansomwareGuard(), null, GuardPollInterval, GuardPollInterval);
     }
 
-    public SelveFen.Core.Cleaning.DedupeRemover DedupeRemover { get; private set; } = null!;
+    public DedupeRemover DedupeRemover { get; private set; } = null!;
     public TrackerBlockService TrackerBlock { get; private set; } = null!;
     public RepairService Repair { get; private set; } = null!;
     public UpdateCenterService UpdateCenter { get; private set; } = null!;
@@ -200,13 +200,13 @@ public sealed class AppComposition
     private static IReadOnlyList<string> BuildDefaultDedupeRoots()
     {
         var roots = new List<string>();
-        Add(DownloadsFolder);
-        Add(Environment.GetFolderPath(Environment.SpecialFolder.Desktop));
-        Add(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments));
-        Add(Environment.GetFolderPath(Environment.SpecialFolder.MyPictures));
+        AddIfExists(DownloadsFolder);
+        AddIfExists(Environment.GetFolderPath(Environment.SpecialFolder.Desktop));
+        AddIfExists(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments));
+        AddIfExists(Environment.GetFolderPath(Environment.SpecialFolder.MyPictures));
         return roots;
 
-        void Add(string? path)
+        void AddIfExists(string? path)
         {
             if (!string.IsNullOrEmpty(path) && Directory.Exists(path) && !roots.Contains(path, StringComparer.OrdinalIgnoreCase))
                 roots.Add(path);

@@ -45,8 +45,8 @@ public sealed class MainForm : Form
         _undoCleanButton.Click += this.UndoLastClicked;
         _cleanSummaryLabel.Text = "No preview yet. “Preview clean” lists what would be moved into holding — it changes nothing.";
 
-        GroupBox plan = new() { Text = "Cleaner — moves files into holding, never permanent deletion", Dock = DockStyle.Fill };
-        plan.Controls.Add(MakeStack(
+        GroupBox planBox = new() { Text = "Cleaner — moves files into holding, never permanent deletion", Dock = DockStyle.Fill };
+        planBox.Controls.Add(MakeStack(
             (MakeButtonRow(this._previewCleanButton, this._cleanNowButton, this._undoCleanButton), false),
             (this._cleanSummaryLabel, false),
             (this._cleanPlanList, true)));
@@ -59,19 +59,19 @@ public sealed class MainForm : Form
         this._removeDuplicatesButton.Click += this.RemoveDuplicatesClicked;
         this._dedupeList.SelectedIndexChanged += this.DedupeSelectionChanged;
 
-        GroupBox dedupe = new() { Text = "Duplicates — the report is free; removal (into holding, undoable) is Pro", Dock = DockStyle.Fill };
+        GroupBox dedupeBox = new() { Text = "Duplicates — the report is free; removal (into holding, undoable) is Pro", Dock = DockStyle.Fill };
         Label foldersLabel = new() { Text = "Folders searched:", AutoSize = true };
         this._dedupeRootsList.Height = 64;
-        dedupe.Controls.Add(MakeStack(
+        dedupeBox.Controls.Add(MakeStack(
             (foldersLabel, false),
             (this._dedupeRootsList, false),
             (MakeButtonRow(this._addDedupeRootButton, this._findDuplicatesButton, this._removeDuplicatesButton), false),
             (this._dedupeList, true)));
 
-        GroupBox keep = new() { Text = "Identity Keep", Dock = DockStyle.Fill };
+        GroupBox keepBox = new() { Text = "Identity Keep", Dock = DockStyle.Fill };
         this._identityKeepList.Dock = DockStyle.Fill;
         this._identityKeepList.HorizontalScrollbar = true;
-        keep.Controls.Add(MakeStack(
+        keepBox.Controls.Add(MakeStack(
             (MakeNote("Cleaning never deletes these logins."), false),
             (this._identityKeepList, true)));
 
@@ -80,9 +80,9 @@ public sealed class MainForm : Form
         grid.RowStyles.Add(new RowStyle(SizeType.Percent, 38F));
         grid.RowStyles.Add(new RowStyle(SizeType.Percent, 37F));
         grid.RowStyles.Add(new RowStyle(SizeType.Percent, 25F));
-        grid.Controls.Add(plan, 0, 0);
-        grid.Controls.Add(dedupe, 0, 1);
-        grid.Controls.Add(keep, 0, 2);
+        grid.Controls.Add(planBox, 0, 0);
+        grid.Controls.Add(dedupeBox, 0, 1);
+        grid.Controls.Add(keepBox, 0, 2);
         tab.Controls.Add(grid);
         this._tabs.TabPages.Add(tab);
     }
@@ -651,10 +651,10 @@ public sealed class MainForm : Form
 
         if (bytes < 1024 * 1024 * 1024)
         {
-            return (bytes / 1048576.0).ToString("0.00") + " MB";
+            return (bytes / (1024.0 * 1024.0)).ToString("0.00") + " MB";
         }
 
-        return (bytes / 1073741824.0).ToString("0.00") + " GB";
+        return (bytes / (1024.0 * 1024.0 * 1024.0)).ToString("0.00") + " GB";
     }
 
     private static Label MakeNote(string text)
@@ -722,16 +722,14 @@ public sealed class MainForm : Form
         defenderBox.Controls.Add(this._defenderList);
 
         GroupBox licenseBox = new() { Text = "License", Dock = DockStyle.Fill };
-        TableLayoutPanel licenseStack = MakeStack(
+        licenseBox.Controls.Add(MakeStack(
             (this._licenseList, true),
-            (MakeButtonRow(this._loadLicenseButton), false));
-        licenseBox.Controls.Add(licenseStack);
+            (MakeButtonRow(this._loadLicenseButton), false)));
 
         GroupBox alertsBox = new() { Text = "Recent alerts", Dock = DockStyle.Fill };
-        TableLayoutPanel alertsStack = MakeStack(
+        alertsBox.Controls.Add(MakeStack(
             (this._alertsList, true),
-            (MakeButtonRow(this._refreshAlertsButton), false));
-        alertsBox.Controls.Add(alertsStack);
+            (MakeButtonRow(this._refreshAlertsButton), false)));
 
         TableLayoutPanel grid = new() { Dock = DockStyle.Fill, ColumnCount = 1, RowCount = 3, Padding = new Padding(4) };
         grid.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100F));
@@ -1363,14 +1361,13 @@ public sealed class MainForm : Form
         this._runChkdskButton.Text = "Disk check (CHKDSK)";
         this._runChkdskButton.Click += async (_, _) => await this.RunRepairToolAsync(RepairTool.ChkdskScan).ConfigureAwait(true);
 
-        TableLayoutPanel stack = MakeStack(
+        tab.Controls.Add(MakeStack(
             (MakeNote("Repair runs Windows' own tools — DISM for the component store, SFC for protected system files, CHKDSK for the disk — " +
                       "and explains what they found in plain language. SelveFen adds no repair magic of its own. " +
                       "Repair is a Pro feature, and the tools need administrator rights to fix anything."), false),
             (MakeButtonRow(this._runFullRepairButton), false),
             (MakeButtonRow(this._runDismCheckButton, this._runDismRestoreButton, this._runSfcButton, this._runChkdskButton), false),
-            (this._repairStepsList, true));
-        tab.Controls.Add(stack);
+            (this._repairStepsList, true)));
 
         this._tabs.TabPages.Add(tab);
     }

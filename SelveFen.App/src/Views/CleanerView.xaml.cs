@@ -76,28 +76,28 @@ public partial class CleanerView : UserControl
         }
         var keep = _shell.Composition.IdentityKeep;
         IdentityKeepList.Items.Add("Protected domains (logins on these sites are never cleaned):");
-        foreach (var d in keep.Domains)
+        foreach (var domain in keep.Domains)
         {
-            IdentityKeepList.Items.Add("  " + d);
+            IdentityKeepList.Items.Add("  " + domain);
         }
         // Empty string items act as visual spacers between the four headed sections of the list.
         IdentityKeepList.Items.Add(string.Empty);
         IdentityKeepList.Items.Add("Protected cookie names:");
-        foreach (var n in keep.CookieNames)
+        foreach (var name in keep.CookieNames)
         {
-            IdentityKeepList.Items.Add("  " + n);
+            IdentityKeepList.Items.Add("  " + name);
         }
         IdentityKeepList.Items.Add(string.Empty);
         IdentityKeepList.Items.Add("Protected cookie name prefixes:");
-        foreach (var p in keep.CookiePrefixes)
+        foreach (var prefix in keep.CookiePrefixes)
         {
-            IdentityKeepList.Items.Add("  " + p);
+            IdentityKeepList.Items.Add("  " + prefix);
         }
         IdentityKeepList.Items.Add(string.Empty);
         IdentityKeepList.Items.Add("Protected local-storage patterns:");
-        foreach (var lsp in keep.LocalStoragePatterns)
+        foreach (var pattern in keep.LocalStoragePatterns)
         {
-            IdentityKeepList.Items.Add("  " + lsp);
+            IdentityKeepList.Items.Add("  " + pattern);
         }
     }
 
@@ -235,9 +235,8 @@ public partial class CleanerView : UserControl
     {
         // Plain folder pickers allow several roots, one per pick.
         var picker = new OpenFolderDialog { Title = "Add a folder to the duplicate search" };
-        var choice = picker.ShowDialog();
         // ShowDialog returns a nullable bool, so a cancelled dialog (false or null) adds nothing.
-        if (choice != true)
+        if (picker.ShowDialog() != true)
         {
             return;
         }
@@ -347,10 +346,10 @@ public partial class CleanerView : UserControl
                 $"into holding (batch {batch.BatchId}), not deleted. The kept copies were not touched. " +
                 $"“Undo last clean” on this tab restores them.");
         }
-        catch (SelveFen.Core.Licensing.FeatureNotLicensedException fnl)
+        catch (SelveFen.Core.Licensing.FeatureNotLicensedException ex)
         {
             _shell.ShowLockMessage(
-                fnl,
+                ex,
                 "The duplicate report above is complete and identical either way — removal is what the Pro tier adds, and nothing was moved.");
         }
         catch (Exception ex)

@@ -130,8 +130,7 @@ public partial class RepairView : UserControl
     private void AddRepairStepRow(RepairStepResult step)
     {
         // The Result column shows the status enum's name, e.g. Failed.
-        RepairStepRow row = new(ToolDisplayName(step.Tool), step.Status.ToString(), MeaningFor(step));
-        RepairStepsList.Items.Add(row);
+        RepairStepsList.Items.Add(new RepairStepRow(ToolDisplayName(step.Tool), step.Status.ToString(), MeaningFor(step)));
     }
 
     // Plain-language meaning first; a failed step's raw tool output rides along as proof.
